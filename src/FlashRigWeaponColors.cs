@@ -76,9 +76,8 @@ internal static class FlashRigWeaponColors
             // Reading the current block first keeps properties that something else already set on
             // this renderer.
             renderer.GetPropertyBlock(block);
-            // Without a _CCSourceBase property the fallback 5 applies, which the switch maps to
-            // Eyes, not Base.
-            block.SetColor("_CCDirectBase", SourceColor(__instance, material, "Base", 5));
+            // Without a _CCSource property each channel falls back to its own colour.
+            block.SetColor("_CCDirectBase", SourceColor(__instance, material, "Base", 0));
             block.SetColor("_CCDirectTrim", SourceColor(__instance, material, "Trim", 1));
             block.SetColor("_CCDirectAccessory", SourceColor(__instance, material, "Accessory", 2));
             // Skin, hair and eye colours only go to materials that ask for the extra palette.

@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections;
+using System.Text;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -100,5 +101,25 @@ internal static class StatueFinish {
             if ((seen += histogram[luma]) >= target) return luma;
         }
         return 255;
+    }
+}
+
+/// <summary>
+/// One line about a tracked effect: whether it is still there and active, where it is, each
+/// particle system's play state and particle count, and each renderer's sorting.
+/// </summary>
+internal static class ParticleDiagnostics {
+    internal static string Describe(GameObject go, int frame) {
+        if (go == null) return "frame=" + frame + " destroyed";
+        StringBuilder line = new StringBuilder();
+        line.Append("frame=").Append(frame).Append(" active=").Append(go.activeInHierarchy).Append(" pos=").Append(go.transform.position);
+        foreach (ParticleSystem system in go.GetComponentsInChildren<ParticleSystem>(true))
+            line.Append(" ps[").Append(system.name).Append(" playing=").Append(system.isPlaying).Append(" count=").Append(system.particleCount).Append(']');
+        foreach (Renderer renderer in go.GetComponentsInChildren<Renderer>(true))
+            line.Append(" r[").Append(renderer.name).Append(" enabled=").Append(renderer.enabled).Append(" layer=").Append(renderer.sortingLayerID)
+                .Append(" order=").Append(renderer.sortingOrder).Append(']');
+        SortingGroup group = go.GetComponentInParent<SortingGroup>(true);
+        if (group != null) line.Append(" group[layer=").Append(group.sortingLayerID).Append(" order=").Append(group.sortingOrder).Append(']');
+        return line.ToString();
     }
 }
