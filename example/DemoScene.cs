@@ -157,7 +157,7 @@ public sealed class DemoScene
         GameObject window = Node("Bank", Hud.transform, typeof(RectTransform), typeof(UIWindow));
         WindowBackground = UiImage("WindowBG", window.transform, "9 Slice Main Window Background Round");
         Corner = UiImage("Dragon Corner", window.transform, "Dragon Corner");
-        HeroPanel = UiImage("Image", Node("YourHero", Hud.transform, typeof(RectTransform), typeof(UIYourHero)).transform, "9 Slice Main Window Background Round");
+        HeroPanel = UiImage("Image", Node("YourHero", null, typeof(RectTransform), typeof(UIYourHero)).transform, "9 Slice Main Window Background Round");
 
         Options = Node("Options", Hud.transform, typeof(RectTransform));
         Options.SetActive(false);

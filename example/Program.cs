@@ -7,6 +7,7 @@ using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 
 static class Program
 {
@@ -108,6 +109,9 @@ static class Program
             Console.WriteLine($"{renderer.name} sprite={renderer.sprite?.name} base={block.GetColor("_CCDirectBase")} skin={block.GetColor("_CCDirectSkin")} morph={block.GetFloat("_MorphFrame")}");
         }
         Console.WriteLine($"shop chest={scene.Shop.GetComponentInChildren<SpriteRenderer>().sprite?.name} setups={scene.Shop.SetupCompleted}");
+        foreach (StatuePosePicker picker in Resources.FindObjectsOfTypeAll<StatuePosePicker>())
+            Console.WriteLine("picker: " + string.Join(" | ", picker.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text)) +
+                $" preview={picker.GetComponentsInChildren<RawImage>().FirstOrDefault()?.texture?.width}");
         Console.WriteLine($"statue: {StatueGenerator.LastResult} image={StatueGenerator.Image?.Length}");
     }
 
