@@ -18,7 +18,7 @@ static class Program
     static int Main()
     {
         File.Delete(InfinityLoaderMod.LogPath);
-        string api = Environment.GetEnvironmentVariable("INFINITY_STATUE_API");
+        string api = InfinityLoaderMod.StatueApi;
         using StatueApiServer server = string.IsNullOrEmpty(api) ? null : new StatueApiServer(api);
         scene = new DemoScene();
         Doorstop.Entrypoint.Start();
@@ -29,7 +29,8 @@ static class Program
         {
             if (line.Trim().Length == 0 || line.StartsWith("#")) continue;
             Console.WriteLine("> " + line);
-            try { Run(line.Trim().Split(' ', 2)[0], line.Trim().Split(' ', 2).Skip(1).FirstOrDefault() ?? ""); }
+            string[] parts = line.Trim().Split(' ', 2);
+            try { Run(parts[0], parts.Length > 1 ? parts[1] : ""); }
             catch (Exception e) { Console.WriteLine("error: " + e.Message); }
             PrintLog();
         }
