@@ -390,7 +390,9 @@ internal sealed class NativeUIThemes : MonoBehaviour
              (b.Role == NativeUIThemeRules.Role.ChatInput ? "InputFieldFloatingBG" : "9 Slice Main Window Background Round"));
         if (b.Original.name != expected) return;
         b.Applied = Replacement(b.Original, asset);
+        // Artwork that fails to build leaves the game's original, not a previous theme's sprite.
         if (b.Applied != null) b.Image.sprite = b.Applied;
+        else b.Image.sprite = b.Original;
     }
 
     /// <summary>
