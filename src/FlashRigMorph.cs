@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using HarmonyLib;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.EventSystems;

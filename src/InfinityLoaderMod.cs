@@ -9,7 +9,6 @@
 using System;
 using System.IO;
 using HarmonyLib;
-using UnityEngine;
 
 public static class InfinityLoaderMod
 {

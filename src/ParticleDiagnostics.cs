@@ -7,7 +7,6 @@
 using System;
 using System.Collections;
 using System.Text;
-using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -4,7 +4,6 @@
  * a managed conversion. The patched call is then checked against that conversion.
  */
 using System;
-using System.Runtime.CompilerServices;
 using HarmonyLib;
 using UnityEngine;
 
