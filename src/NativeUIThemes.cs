@@ -206,7 +206,7 @@ internal sealed class NativeUIThemes : MonoBehaviour
         for (Transform current = child; current != null && current != root; current = current.parent) names.Add(current.name);
         if (includeRoot) names.Add(root.name);
         names.Reverse();
-        return string.Join("/", names.ToArray());
+        return string.Join("/", names);
     }
 
     private void LateUpdate()
@@ -281,7 +281,7 @@ internal sealed class NativeUIThemes : MonoBehaviour
         int nextId = profile == null ? 0 : profile.CharID;
         int bits = 0;
         if (profile != null && profile.achievements != null)
-            profile.achievements.TryGetValue("cosmetics26", out bits);
+            profile.achievements.TryGetValue(NativeUIThemeAccess.AchievementField, out bits);
         if (accessInitialized && characterId == nextId && achievementBits == bits) return;
         accessInitialized = true;
         bool loadedCharacter = characterId != nextId;
@@ -324,8 +324,8 @@ internal sealed class NativeUIThemes : MonoBehaviour
             picker.SetValueWithoutNotify(selected);
         }
         requirements.RemoveAll(label => label == null);
-        // Bit 1 of the achievement value, for a loaded character only, decides the unlock text.
-        string text = (achievementBits & 1) != 0 && characterId > 0
+        // The achievement bit, for a loaded character only, decides the unlock text.
+        string text = (achievementBits & (1 << NativeUIThemeAccess.AchievementBit)) != 0 && characterId > 0
             ? "Border Collector earned."
             : "Earn Border Collector: redeem border.";
         foreach (Text label in requirements) label.text = text;
@@ -491,16 +491,15 @@ internal sealed class NativeUIThemes : MonoBehaviour
         if (options.transform.Find("InfinityUIThemeRow") != null) return;
         Dropdown template = options.fpsDropdown;
         if (template == null || template.captionText == null) return;
-        Transform containerSource = template.transform.parent;
-        while (containerSource != null && containerSource != options.transform &&
-               containerSource.GetComponent<VerticalLayoutGroup>() == null)
-            containerSource = containerSource.parent;
-        if (containerSource == null || containerSource == options.transform)
+        Transform container = template.transform.parent;
+        while (container != null && container != options.transform &&
+               container.GetComponent<VerticalLayoutGroup>() == null)
+            container = container.parent;
+        if (container == null || container == options.transform)
         {
             InfinityLoaderMod.SafeLog("[ui-skins] no native options layout; picker skipped");
             return;
         }
-        Transform container = containerSource;
         if (container.Find("InfinityUIThemeRow") != null) return;
 
         GameObject row = new GameObject("InfinityUIThemeRow", typeof(RectTransform), typeof(LayoutElement));
