@@ -46,7 +46,7 @@ public class ParticleDiagRunner : MonoBehaviour {
             bool alive = go != null;
             InfinityLoaderMod.SafeLog("[PDIAG]   " + fx + " " + ParticleDiagnostics.Describe(go, frame));
             if (!alive) {
-                InfinityLoaderMod.SafeLog("[PDIAG]   " + fx + " destroyed by frame " + frame.ToString() + " -- stop sampling");
+                InfinityLoaderMod.SafeLog("[PDIAG]   " + fx + " destroyed by frame " + frame + " -- stop sampling");
                 yield break;
             }
         }

@@ -86,21 +86,21 @@ public sealed class StatuePosePicker : MonoBehaviour {
         // catches clicks meant for UI behind it.
         gameObject.AddComponent<Image>().color = new Color(0, 0, 0, .74f);
 
-        RectTransform base_ = Box(transform, 0, 0, 448, 676); base_.gameObject.AddComponent<Image>().color = new Color(.055f, .085f, .13f);
-        Label(base_, "HERO STATUE", 296, 28);
+        RectTransform panel = Box(transform, 0, 0, 448, 676); panel.gameObject.AddComponent<Image>().color = new Color(.055f, .085f, .13f);
+        Label(panel, "HERO STATUE", 296, 28);
         // The preview stays transparent until a render succeeds.
-        image = Box(base_, 0, 83, 248, 372).gameObject.AddComponent<RawImage>(); image.color = Color.clear;
-        title = Label(base_, "", -135, 23);
+        image = Box(panel, 0, 83, 248, 372).gameObject.AddComponent<RawImage>(); image.color = Color.clear;
+        title = Label(panel, "", -135, 23);
         // Both arrows are disabled when Classic is the only choice.
-        MakeButton(base_, "<", -173, -135, 54, () => Select(-1)).interactable = choices.Count > 1;
-        MakeButton(base_, ">", 173, -135, 54, () => Select(1)).interactable = choices.Count > 1;
-        frame = Label(base_, "", -192, 16);
+        MakeButton(panel, "<", -173, -135, 54, () => Select(-1)).interactable = choices.Count > 1;
+        MakeButton(panel, ">", 173, -135, 54, () => Select(1)).interactable = choices.Count > 1;
+        frame = Label(panel, "", -192, 16);
         // Steps of 0.1 normalised time. Preview clamps the result.
-        earlier = MakeButton(base_, "- 10%", -148, -192, 96, () => Preview(time - .1f));
-        later = MakeButton(base_, "+ 10%", 148, -192, 96, () => Preview(time + .1f));
-        Label(base_, "Generating replaces your current statue image.", -244, 16);
-        MakeButton(base_, "Cancel", -104, -292, 184, Close);
-        generate = MakeButton(base_, "Generate", 104, -292, 184, Confirm);
+        earlier = MakeButton(panel, "- 10%", -148, -192, 96, () => Preview(time - .1f));
+        later = MakeButton(panel, "+ 10%", 148, -192, 96, () => Preview(time + .1f));
+        Label(panel, "Generating replaces your current statue image.", -244, 16);
+        MakeButton(panel, "Cancel", -104, -292, 184, Close);
+        generate = MakeButton(panel, "Generate", 104, -292, 184, Confirm);
         Select(0);
     }
 
