@@ -1,4 +1,4 @@
-// One test a job of shared/PLAN.md, each driving the example's scene as the game would.
+// One test a job of the mod, each driving the example's scene as the game would.
 using System;
 using System.Diagnostics;
 using System.IO;
