@@ -281,7 +281,7 @@ internal sealed class NativeUIThemes : MonoBehaviour
         int nextId = profile == null ? 0 : profile.CharID;
         int bits = 0;
         if (profile != null && profile.achievements != null)
-            profile.achievements.TryGetValue(NativeUIThemeAccess.AchievementField, out bits);
+            profile.achievements.TryGetValue("cosmetics26", out bits);
         if (accessInitialized && characterId == nextId && achievementBits == bits) return;
         accessInitialized = true;
         bool loadedCharacter = characterId != nextId;
@@ -324,8 +324,8 @@ internal sealed class NativeUIThemes : MonoBehaviour
             picker.SetValueWithoutNotify(selected);
         }
         requirements.RemoveAll(label => label == null);
-        // The achievement bit, for a loaded character only, decides the unlock text.
-        string text = (achievementBits & (1 << NativeUIThemeAccess.AchievementBit)) != 0 && characterId > 0
+        // Bit 1 of the achievement value, for a loaded character only, decides the unlock text.
+        string text = (achievementBits & 1) != 0 && characterId > 0
             ? "Border Collector earned."
             : "Earn Border Collector: redeem border.";
         foreach (Text label in requirements) label.text = text;
